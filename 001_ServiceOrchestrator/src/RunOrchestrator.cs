@@ -12,7 +12,7 @@ namespace Service.Orchestrator
     /// Host-facing wrapper over IOrchestratorTask. LoadEvent must finish before StartAsync, because
     /// Start works on the workers that Initialize creates.
     /// </summary>
-    public class RunOrchestrator : IDisposable, IRunOrchestrator
+    public class RunOrchestrator : IDisposable, IRunOrchestrator, Microsoft.Extensions.Hosting.IHostedService
     {
         protected ILogger<RunOrchestrator> _logger = null;
         private readonly IOrchestratorTask _objRunning = null;

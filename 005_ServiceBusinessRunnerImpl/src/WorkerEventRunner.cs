@@ -1,4 +1,3 @@
-using Service.EventWssocket.BusinessIF;
 using Service.EventWssocket.Hanlde;
 using Service.EventWssocket.Impl;
 using System;

@@ -7,7 +7,7 @@ namespace Service.Orchestrator.Generic
     /// <summary>
     /// Base for operations; the default Execute() does nothing.
     /// </summary>
-    public abstract class Operation<T> : IInternalOperation<T> where T : IParameter
+    public abstract class Operation<T> : IOperation<T> where T : IParameter
     {
         public T Parameter { get; private set; }
         /// <summary>

@@ -1,5 +1,4 @@
 using Service.Domain.Entities.Queue;
-using Service.Domain.Entities.Queue.Routing;
 using Service.EventPublished;
 
 namespace Service.Business.Impl

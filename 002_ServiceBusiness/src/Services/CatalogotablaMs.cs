@@ -35,7 +35,7 @@ namespace Service.Business.Services
                  
                     // Publishes only after the repository call returns; if Add throws, no event is
                     // sent. The entity is the payload, 26 the operation id.
-                    await _eventPsh.EventPublishedAsync(entity, 26, (long)1);
+                    await _eventPsh.EventPublishedAsync(entity, 26, 1);
                    
                 }
 
@@ -95,7 +95,7 @@ namespace Service.Business.Services
 					// The event goes out before the query runs, so it is published even when
 					// GetAll then fails. Its id 50 matches the starting operation of the first
 					// workflow in WorkFlowOperationMs.
-					await _eventPsh.EventPublishedAsync(repository, 50, (long)1);
+					await _eventPsh.EventPublishedAsync(repository, 50, 1);
                     return await repository.GetAll();
                 }
             }

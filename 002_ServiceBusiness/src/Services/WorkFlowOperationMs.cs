@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Service.Domain.Entities.Queue;
 using System.Threading.Tasks;
 using System;
-using Service.Domain.Entities.Queue.Routing;
 
 namespace Service.Business.Services
 {

@@ -1,5 +1,4 @@
 using Service.Business.Services;
-using Service.Domain.Entities.Dto;
 using Service.Domain.Entities;
 using Service.Domain.Entities.Queue;
 using Service.EventConsumer;

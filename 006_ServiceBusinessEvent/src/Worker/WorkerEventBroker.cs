@@ -1,14 +1,21 @@
 using Service.BusinessEvent.Impl;
+using System;
 using System.Threading.Tasks;
 
 namespace Service.BusinessEvent.Worker
 {
     public class WorkerEventBroker
     {
+        private readonly string uri;
+
+        public WorkerEventBroker(string uri)
+        {
+            this.uri = uri;
+        }
+
         public async Task StartEventBroker()
         {
-            // An empty URI is passed through to the base consumer and publisher.
-            BusinessEventBroker businessEventBroker = new BusinessEventBroker("");
+            BusinessEventBroker businessEventBroker = new BusinessEventBroker(uri);
             await businessEventBroker.StartConsumeAuto();
         }
 
@@ -17,7 +24,12 @@ namespace Service.BusinessEvent.Worker
         /// </summary>
         public async Task StartEventNotify()
         {
-            BusinessEventNotify businessEventNotify = new BusinessEventNotify("");
+            BusinessEventNotify businessEventNotify = new BusinessEventNotify(uri);
+            businessEventNotify.CallBackEvenBusiness = async (eventBusiness) =>
+            {
+                Console.WriteLine($"Notificacion [{eventBusiness.IdOperation}] {eventBusiness.Data}");
+                await Task.FromResult(0);
+            };
             await businessEventNotify.StartConsumeAuto();
         }
 

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Service.Domain.Interfaces;
 using Service.Mongo.Entities;
 using Service.Mongo.Repository;
 using System;

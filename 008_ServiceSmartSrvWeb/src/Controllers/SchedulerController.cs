@@ -1,5 +1,4 @@
 using Hangfire;
-using MimeKit;
 using MongoDB.Driver.Linq;
 using Service.Domain.Entities.Socket;
 using Service.EventScheduler.Impl;

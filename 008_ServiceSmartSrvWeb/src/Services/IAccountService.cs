@@ -1,5 +1,3 @@
-using BCrypt.Net;
-using Service.Mongo.Accounts;
 using Service.SmartSrvWeb.Helpers;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using MimeKit;
 using Service.SmartSrvWeb.Helpers;
 
 namespace Service.SmartSrvWeb.Services

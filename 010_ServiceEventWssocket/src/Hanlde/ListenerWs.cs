@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
-using Service.Domain.Entities.Settings;
 using Service.EventWssocket.Impl;
-using Service.Mongo.Interfaces;
 using SocketIOClient;
 using System;
 using System.IO;

@@ -1,11 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Service.Domain.Entities.Socket;
-using Service.Domain.Entities.Users;
 using Service.EventWssocket.Handle;
 using Service.EventWssocket.Impl;
 using Service.common.Utils;
-using Service.Mongo.Impl;
-using Service.Mongo.Interfaces;
 using System;
 using System.Net.WebSockets;
 using System.Text;
@@ -115,7 +112,7 @@ namespace Service.EventWssocket.Hanlde
                     {
                         HookId = dataSocketMg.header.Split('.')[0],
                         Variable = dataSocketMg.header.Split('.')[1],
-                        Datos = dataSocketMg.pvl == "{}" ? null : JObject.Parse(dataSocketMg.pvl),
+                        Datos = dataSocketMg.pvl == "{}" ? null : System.Text.Json.Nodes.JsonNode.Parse(dataSocketMg.pvl),
                         IdSocket = dataSocketMg.socketId
                     };
                     if (_listenerWs.StateConected())

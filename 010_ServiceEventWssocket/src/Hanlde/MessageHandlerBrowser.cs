@@ -1,12 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Service.Domain.Entities.Socket;
-using Service.Domain.Entities.Users;
 using Service.EventWssocket.Handle;
 using Service.EventWssocket.Impl;
 using Service.common.Utils;
-using Service.Mongo.Impl;
-using Service.Mongo.Interfaces;
 using System;
 using System.Net.WebSockets;
 using System.Text;

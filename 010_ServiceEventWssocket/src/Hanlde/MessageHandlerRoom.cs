@@ -5,8 +5,6 @@ using Service.Domain.Entities.Socket;
 using Service.EventWssocket.Handle;
 using Service.EventWssocket.Impl;
 using Service.EventWssocket.SockHub;
-using Service.Mongo.Impl;
-using Service.Mongo.Interfaces;
 using Service.common.Utils;
 using System;
 using System.IO;

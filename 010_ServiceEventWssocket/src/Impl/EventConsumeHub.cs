@@ -7,7 +7,6 @@ using Service.common.Utils;
 using System.Net;
 using System.Net.Security;
 using Service.Domain.Entities.Socket;
-using Service.Domain.HubConsumes.Interfaces;
 using System.Threading.Tasks;
 using System.IO;
 using System.Text.Json;

@@ -1,5 +1,4 @@
 using Service.Domain.Entities.Queue;
-using Service.Domain.Entities.Queue.Routing;
 
 namespace Service.Business.Services.ServicesPartial
 {
