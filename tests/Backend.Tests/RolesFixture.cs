@@ -16,11 +16,12 @@ namespace Backend.Tests
     {
         public WebApplication Server { get; private set; }
         public WebApplication Agent { get; private set; }
-        public HttpClient Http { get; } = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5000/") };
+        public HttpClient Http { get; private set; }
 
         public async Task InitializeAsync()
         {
             Server = Service.Program.BuildServer(new string[0]);
+            Http = new HttpClient { BaseAddress = new Uri(Server.Configuration["AppCoreSettings:UrlServerHost"].TrimEnd('/') + "/") };
             await Server.StartAsync();
         }
 
