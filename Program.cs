@@ -66,7 +66,7 @@ namespace Service
             services.AddSingleton<IBusinessEventRpa>(new BusinessEventRpa(builder.Configuration["connectionsQueue:uri"]));
             services.AddWebSocketManagerRomm();
             services.AddHangfire(configuration => configuration.UseInMemoryStorage());
-            services.AddHangfireServer();
+            services.AddHangfireServer(options => options.SchedulePollingInterval = TimeSpan.FromSeconds(1));
             services.AddSingleton<EventSchedulerRpa>();
 
             var app = builder.Build();
