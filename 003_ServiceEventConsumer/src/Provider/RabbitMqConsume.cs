@@ -115,6 +115,8 @@ namespace Service.EventConsumer.Provider
                
             try
             {
+                // Declared as the publisher declares it: a get on a queue never declared closes the channel.
+                channel.QueueDeclare(queue: queue, durable: true, exclusive: false, autoDelete: false, arguments: null);
                 // BasicGet returns null when the queue is empty.
                 var result = channel.BasicGet(queue, noAck);
 
