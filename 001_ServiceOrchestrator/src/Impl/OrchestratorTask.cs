@@ -181,7 +181,7 @@ namespace Service.Orchestrator.Impl
         /// </summary>
         private async Task RunTaskEvent(int idTask)
         {
-            OrchTask[idTask] = new Task(async () =>
+            var runTask = new Task<Task>(async () =>
             {
                 if (ProcessDoWhile)
                 {
@@ -197,10 +197,11 @@ namespace Service.Orchestrator.Impl
                 else
                     await OperationsInternal[idTask].Execute();
             });
+            OrchTask[idTask] = runTask.Unwrap();
             // The task is always created but started only while the worker's counter is within
             // MaxReverse.
             if (OperationsInternal[idTask].maxReverse <= orchSettings.Value.MaxReverse)
-                OrchTask[idTask].Start();
+                runTask.Start();
 
             await Task.FromResult(0);
         }
@@ -220,10 +221,10 @@ namespace Service.Orchestrator.Impl
             }
             // Not awaited: Start returns without it, and its Failed exception reaches no caller of
             // Start.
-            _ = Task.Run(new Action(async () =>
+            _ = Task.Run(async () =>
              {
                  await WaitStatusMaxreverse();
-             }));
+             });
         }
         public async Task Start(bool DoRun = false)
         {
