@@ -19,17 +19,17 @@ namespace Service.EventConsumer {
             providerConsume = new FactoryProviderConsume().BuildSProviderConsume();
             // Subscribes before any consume call so the first delivered message already reaches
             // ProcessEventConsume.
-            providerConsume.EvenBusiness += ProcessEventConsume;
+            providerConsume?.EvenBusiness += ProcessEventConsume;
             // False when the broker connection could not be opened; the consume methods then
-            // return without doing anything.
-            connected = providerConsume.Connected();
+            // return without doing anything. Also false when an unknown driver gives no provider.
+            connected = providerConsume?.Connected() ?? false;
         }
 
         public EventConsumerBase(string uri)
         {
             providerConsume = new FactoryProviderConsume().BuildSProviderConsume(uri);
-            providerConsume.EvenBusiness += ProcessEventConsume;
-            connected = providerConsume.Connected();
+            providerConsume?.EvenBusiness += ProcessEventConsume;
+            connected = providerConsume?.Connected() ?? false;
         }
 
         /// <summary>

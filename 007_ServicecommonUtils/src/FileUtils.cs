@@ -19,24 +19,27 @@ namespace Service.common.Utils
                 // A null or empty string writes nothing and leaves any existing file in place.
                 if (!string.IsNullOrEmpty(base64img))
                 {
+                    // A name without a folder part is written in the current folder.
                     var folderPath = Path.GetDirectoryName(outputFilename);
-                    if (!Directory.Exists(folderPath))
+                    if (folderPath != "" && !Directory.Exists(folderPath))
                     {
                         Directory.CreateDirectory(folderPath);
                     }
 
-                    // The old file is removed before decoding, so invalid base64 still leaves no
-                    // file behind; the catch then hides the decode error.
+                    // Decoded before the old file is removed, so invalid base64 leaves the old
+                    // file in place; the decode error goes to the caller.
+                    var bytes = Convert.FromBase64String(base64img);
                     if (File.Exists(outputFilename))
                     {
                         File.Delete(outputFilename);
                     }
-                    await File.WriteAllBytesAsync(outputFilename, Convert.FromBase64String(base64img));
+                    await File.WriteAllBytesAsync(outputFilename, bytes);
                 }
 
             }
             catch (Exception)
             {
+                throw;
             }
         }
 #pragma warning restore CA1416 // Validar la compatibilidad de la plataforma
@@ -46,9 +49,9 @@ namespace Service.common.Utils
             try
             {
                 // Unlike the base64 version, a null or empty byte array still reaches the write
-                // step.
+                // step, and a null one fails there, as any failed write does, to the caller.
                 var folderPath = Path.GetDirectoryName(outputFilename);
-                if (!Directory.Exists(folderPath))
+                if (folderPath != "" && !Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);
                 }
@@ -56,6 +59,7 @@ namespace Service.common.Utils
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

@@ -45,21 +45,21 @@ namespace Service.common.Utils
             foreach (NetworkInterface adaptador in interfaces)
             {
                 string miDescripcion = adaptador.Description.ToLower();
-                // Skips adapters whose description marks them as virtual, VPN or loopback, so the
-                // first physical card is picked.
+                // Skips adapters whose description marks them as virtual, VPN or loopback, and
+                // those without a 12-digit address, so the first physical card is picked.
                 if (miDescripcion.IndexOf("fortinet") < 0
                     && miDescripcion.IndexOf("virtualbox") < 0
                     && miDescripcion.IndexOf("hamachi") < 0
                     && miDescripcion.IndexOf("vmware") < 0
                     && miDescripcion.IndexOf("hyper-v") < 0
 
-                    && miDescripcion.IndexOf("loopback") < 0)
+                    && miDescripcion.IndexOf("loopback") < 0
+                    && adaptador.GetPhysicalAddress().ToString().Length >= 12)
                 {
                     // The physical address prints as 12 hex digits with no separators.
                     MAC = adaptador.GetPhysicalAddress().ToString();
                     // Builds ":" plus digits 1-2, 6-7, 2-4 and 9-11 of that string; for
-                    // "001122334455" this gives ":0133112455". An address shorter than 12
-                    // characters makes Substring throw.
+                    // "001122334455" this gives ":0133112455".
                     MAC = ":" + MAC.Substring(1, 2)
                         + MAC.Substring(6, 2)
                         + MAC.Substring(2, 3)
@@ -73,8 +73,9 @@ namespace Service.common.Utils
                 foreach (NetworkInterface adaptador in interfaces)
                 {
                     // Used only when every adapter matched the exclusion list; takes the first
-                    // adapter that is up.
-                    if (adaptador.OperationalStatus == OperationalStatus.Up)
+                    // adapter that is up and has a 12-digit address.
+                    if (adaptador.OperationalStatus == OperationalStatus.Up
+                        && adaptador.GetPhysicalAddress().ToString().Length >= 12)
                     {
                         MAC = adaptador.GetPhysicalAddress().ToString();
                         MAC = ":" + MAC.Substring(1, 2)

@@ -26,11 +26,22 @@ namespace Service.common.Utils
                     if (!copyChildren)
                         continue;
 
-                    // Requires a public parameterless constructor; a null source child reaches the
-                    // recursive call and throws there.
+                    // A collection's items cannot be rebuilt property by property (a list's
+                    // indexer takes an argument), so the collection itself is copied.
+                    if (typeof(System.Collections.IEnumerable).IsAssignableFrom(fromPropertyInfo.PropertyType))
+                    {
+                        fromPropertyInfo.SetValue(copyTo, fromPropertyInfo.GetValue(copyFrom));
+                        continue;
+                    }
+
+                    // Requires a public parameterless constructor; a null source child is copied
+                    // as null.
                     var locCopyTo = Activator.CreateInstance(fromPropertyInfo.PropertyType);
                     var locCopyFrom = fromPropertyInfo.GetValue(copyFrom);
-                    CopyClass(locCopyFrom, locCopyTo, copyChildren);
+                    if (locCopyFrom == null)
+                        locCopyTo = null;
+                    else
+                        CopyClass(locCopyFrom, locCopyTo, copyChildren);
                     fromPropertyInfo.SetValue(copyTo, locCopyTo);
                 }
                 else
@@ -113,11 +124,11 @@ namespace Service.common.Utils
                 foreach (var parentProperty in parentProperties)
                 {
                     // Names are compared case-insensitively, so "FechaAudit" and "fechaaudit" both
-                    // match.
+                    // match; the audit date becomes the current local time.
                     switch (parentProperty.Name.ToLower())
                     {
                         case "fechaaudit":
-                            parentProperty.SetValue(parent, parentProperty.GetValue(parent));
+                            parentProperty.SetValue(parent, DateTime.Now);
                             break;
                     }
                 }

@@ -1,8 +1,8 @@
 // Stand-in for a MongoDB server, used by this project's tests and local runs where no real
 // MongoDB can be had. It keeps every document in memory (lost when the process stops) and speaks
 // only the part of the wire protocol that the project's MongoDB.Driver calls send: the legacy
-// OP_QUERY handshake, then OP_MSG commands (hello, ping, insert, find, update, delete,
-// aggregate, getMore, killCursors, and a few harmless admin ones). No auth, no TLS, no
+// OP_QUERY handshake, then OP_MSG commands (hello, ping, insert, find, update, findAndModify,
+// delete, aggregate, getMore, killCursors, and a few harmless admin ones). No auth, no TLS, no
 // transactions, no replica set. Query matching, update operators and aggregation pipelines are
 // evaluated by the npm package `mingo`; BSON is encoded and decoded by the npm package `bson`.
 //
@@ -128,6 +128,18 @@ function update(coll, body) {
   return upserted.length ? { n, nModified, upserted, ok: 1 } : { n, nModified, ok: 1 };
 }
 
+// The first match is updated in the same step as it is found, and returned as it was or, with
+// `new`, as it is now.
+function findAndModify(coll, body) {
+  const docs = collection(body.$db, coll);
+  const query = new mingo.Query(body.query || {});
+  const i = docs.findIndex((d) => query.test(d));
+  if (i < 0) return { lastErrorObject: { n: 0, updatedExisting: false }, value: null, ok: 1 };
+  const before = deserialize(serialize(forWire(docs[i])));
+  docs[i] = applyUpdate(docs[i], body.update);
+  return { lastErrorObject: { n: 1, updatedExisting: true }, value: body.new ? docs[i] : before, ok: 1 };
+}
+
 function remove(coll, body) {
   const docs = collection(body.$db, coll);
   let n = 0;
@@ -179,6 +191,7 @@ function runCommand(body, connectionId) {
     case 'buildInfo': case 'buildinfo': return { version: '6.0.0', versionArray: [6, 0, 0, 0], maxBsonObjectSize: 16 * 1024 * 1024, ok: 1 };
     case 'insert': return insert(arg, body);
     case 'update': return update(arg, body);
+    case 'findAndModify': return findAndModify(arg, body);
     case 'delete': return remove(arg, body);
     case 'find': return find(arg, body);
     case 'aggregate': return aggregate(arg, body);

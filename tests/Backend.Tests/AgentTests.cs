@@ -175,16 +175,17 @@ namespace Backend.Tests
             await Receive(board, n => Is("pCn")(n) && (string)n["socketId"] == "");
         }
 
-        /// <summary>OnMessageServ: pOp writes the file under TempFlow, pNb with a runtime open asks it (pRe), others pass on.</summary>
+        /// <summary>OnMessageServ: pOp writes the file under TempFlow, pNb with a runtime open asks it (pRe) whatever socket it names, others pass on.</summary>
         [Theory]
-        [InlineData("pOp", "pOp")]
-        [InlineData("pNb", "pRe")]
-        [InlineData("pXy", "pXy")]
-        public async Task ServerMessageRoutedToRuntime(string typ, string expected)
+        [InlineData("pOp", "pOp", null)]
+        [InlineData("pNb", "pRe", null)]
+        [InlineData("pNb", "pRe", "cerrado")]
+        [InlineData("pXy", "pXy", null)]
+        public async Task ServerMessageRoutedToRuntime(string typ, string expected, string target)
         {
             var (_, runtime, socketId, idConn) = await Connect();
             var file = "serv" + Guid.NewGuid().ToString("N") + ".txt";
-            var msg = new DataSocketMg { typ = typ, socketId = socketId, idConn = idConn, header = file, pvl = Convert.ToBase64String(Encoding.UTF8.GetBytes("abc")), Prt = "0" };
+            var msg = new DataSocketMg { typ = typ, socketId = target ?? socketId, idConn = idConn, header = file, pvl = Convert.ToBase64String(Encoding.UTF8.GetBytes("abc")), Prt = "0" };
             await _roles.Get<IHubContext<ServerAgentRpaHub>>().Clients.Client(idConn).SendAsync("OnMessageServ", JsonSerializer.Serialize(msg));
             var got = await Receive(runtime, Is(expected, file));
             if (typ == "pOp")
@@ -244,5 +245,35 @@ namespace Backend.Tests
             var msg = new DataSocketMg { typ = typ, socketId = "", header = "cap.txt", pvl = "QUJD", Prt = "0" };
             Assert.Null(await Record.ExceptionAsync(() => getBin ? hub.ProcessMessageSrGetBin(msg) : hub.ProcessMessageSr(msg)));
         }
+    }
+
+    /// <summary>ListenerWs reads the hook server's url from the settings of the current folder.</summary>
+    [Collection("current folder")]
+    public class ListenerWsTests
+    {
+        [Fact]
+        public void ConnectsWithOnlyTheHookUrlSet()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lw" + Guid.NewGuid().ToString("N"))).FullName;
+            var url = JsonNode.Parse(File.ReadAllText("appsettings.json"))["AppCoreSettings"]["UrlServerWs"].ToString();
+            File.WriteAllText(Path.Combine(dir, "appsettings.json"), JsonSerializer.Serialize(new { AppCoreSettings = new { UrlServerWs = url } }));
+            var old = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                using (var listener = new ListenerWs())
+                    Assert.True(listener.StateConected());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(old);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    [CollectionDefinition("current folder", DisableParallelization = true)]
+    public class CurrentFolderCollection
+    {
     }
 }

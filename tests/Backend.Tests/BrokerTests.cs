@@ -5,6 +5,7 @@ using RabbitMQ.Client;
 using Service.Business.Services;
 using Service.BusinessEvent.Impl;
 using Service.Domain.Entities.Queue;
+using Service.EventConsumer.Provider;
 using Service.EventPublished;
 using Service.Model.ModelPartial;
 using Service.Rabbit.BaseHelper;
@@ -12,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -236,6 +238,37 @@ namespace Backend.Tests
                 await rpa.StartConsumeCustom("datos");
             }
             Assert.Equal(0u, _broker.Count("datos"));
+        }
+
+        /// <summary>Initialize and DeQueueAuto: a message whose handler fails is delivered once more.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task ConsumerRetriesAMessageWhoseHandlerFails(bool initialize)
+        {
+            var queue = Unique("reintento");
+            var tries = 0;
+            using (var consume = new RabbitMqConsume(_broker.Uri))
+            {
+                consume.EvenBusiness = async eventBusiness => { if (Interlocked.Increment(ref tries) == 1) throw new InvalidOperationException("falla"); await Task.FromResult(0); };
+                await (initialize ? consume.Initialize(queue) : consume.DeQueueAuto(queue));
+                await Publish(queue, 1, "dato");
+                Assert.True(await Until(() => tries == 2));
+            }
+        }
+
+        [Fact]
+        public async Task CustomFetchKeepsTheMessageAndTellsTheCallerWhenHandlingFails()
+        {
+            var data = Unique("custom");
+            await Publish("datos", 1, data);
+            Assert.True(await Until(() => _broker.Count("datos") == 1));
+            using (var consume = new RabbitMqConsume(_broker.Uri))
+            {
+                consume.EvenBusiness = async eventBusiness => { await Task.FromResult(0); throw new InvalidOperationException("falla"); };
+                await Assert.ThrowsAsync<InvalidOperationException>(() => consume.DeQueueCustom("datos"));
+            }
+            Assert.Equal(new List<string> { data }, await ReadUntil("datos", data));
         }
 
         [Fact]

@@ -89,6 +89,25 @@ namespace Backend.Tests
             Assert.Equal(expectedRuns, runs);
         }
 
+        // In loop mode a failed run is retried by the same loop: runs never overlap.
+        [Fact]
+        public async Task LoopFailureIsRetriedInTheSameLoop()
+        {
+            var (run, task) = Orch(1, 3, 10);
+            int runs = 0, inside = 0, most = 0;
+            await run.LoadEvent(async () =>
+            {
+                most = Math.Max(most, Interlocked.Increment(ref inside));
+                await Task.Delay(30);
+                Interlocked.Decrement(ref inside);
+                if (Interlocked.Increment(ref runs) == 1) throw new InvalidOperationException("x");
+            }, true);
+            await run.StartAsync(default);
+            Assert.True(await Until(() => runs >= 8));
+            await task.Stop(true);
+            Assert.Equal(1, most);
+        }
+
         // 3 slots and MaxReverse 2: the failover stops after the third wrap, after 9 failed runs.
         [Theory]
         [InlineData(100, 9)]
@@ -149,7 +168,7 @@ namespace Backend.Tests
         }
 
         [Serializable] public class Kid { public string Tag { get; set; } }
-        [Serializable] public class Parent { public string Name { get; set; } public int Age { get; set; } public Kid Child { get; set; } }
+        [Serializable] public class Parent { public string Name { get; set; } public int Age { get; set; } public Kid Child { get; set; } public List<string> Tags { get; set; } }
         public class Other { public object Name { get; set; } public long Age { get; set; } public string Child => "ro"; }
 
         [Fact]
@@ -161,6 +180,11 @@ namespace Backend.Tests
             Assert.Null(to.Child);
             ObjetUtils.CopyClass(from, to, true);
             Assert.Equal((false, "k"), (from.Child == to.Child, to.Child.Tag));
+            from.Child = null;
+            from.Tags = new List<string> { "t" };
+            ObjetUtils.CopyClass(from, to, true);
+            Assert.Null(to.Child);
+            Assert.Equal(new[] { "t" }, to.Tags);
             Assert.Throws<Exception>(() => ObjetUtils.CopyClass<Parent>(null, to, false));
         }
 
@@ -189,7 +213,7 @@ namespace Backend.Tests
             Assert.Equal(("a", 3), (to.Name, to.Age));
             var audit = new Audit { FechaAudit = new DateTime(2020, 1, 2) };
             ObjetUtils.PropertyAudit<Audit>.Assing(audit);
-            Assert.Equal(new DateTime(2020, 1, 2), audit.FechaAudit);
+            Assert.InRange(audit.FechaAudit, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
@@ -201,12 +225,21 @@ namespace Backend.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
             await FileUtils.Base64ToFile("", file);
             Assert.True(File.Exists(file));
-            await FileUtils.Base64ToFile("no es base64!", file);
-            Assert.False(File.Exists(file));
+            await Assert.ThrowsAsync<FormatException>(() => FileUtils.Base64ToFile("no es base64!", file));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
             var bytes = Path.Combine(dir, "b", "g.bin");
             await FileUtils.ArrByteToFile(new byte[] { 9 }, bytes);
             Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(bytes));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => FileUtils.ArrByteToFile(null, bytes));
             Directory.Delete(dir, true);
+            // A name without a folder part is written in the current folder.
+            var bare = "ou" + Guid.NewGuid().ToString("N") + ".bin";
+            await FileUtils.Base64ToFile(Convert.ToBase64String(new byte[] { 4 }), bare);
+            await FileUtils.ArrByteToFile(new byte[] { 5 }, bare + "5");
+            Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(bare));
+            Assert.Equal(new byte[] { 5 }, File.ReadAllBytes(bare + "5"));
+            File.Delete(bare);
+            File.Delete(bare + "5");
         }
 
         [Fact]

@@ -92,10 +92,12 @@ namespace Backend.Tests
         [InlineData("ok5.json", "no es fecha")]
         public async Task PostAnswersEmptyObjectOnBadFileOrDate(string file, string dateHour)
         {
-            var body = await PostTask(TaskJson(Unique("m"), "1", file, dateHour), Convert.ToBase64String(Encoding.UTF8.GetBytes("x")));
+            var mask = Unique("m");
+            var body = await PostTask(TaskJson(mask, "1", file, dateHour), Convert.ToBase64String(Encoding.UTF8.GetBytes("x")));
 
             Assert.Equal("{}", body);
             Assert.False(File.Exists(Path.Combine(TaskFolder, file)));
+            Assert.Empty(JsonDocument.Parse(await _roles.Post("api/Scheduler/Getdata", new { mask })).RootElement.EnumerateArray());
         }
 
         [Fact]

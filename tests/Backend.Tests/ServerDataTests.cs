@@ -125,6 +125,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public async Task ConcurrentCallersClaimANewEventOnlyOnce()
+        {
+            var label = "SigRpa.MCI." + Uniq("cc");
+            // Later rounds find a connection open for each caller, so the calls really overlap.
+            for (var round = 0; round < 5; round++)
+            {
+                await Repo.AddEventBusines(label, "e" + round, "1", "c");
+                var strings = Enumerable.Range(0, 4).Select(i => Task.Run(() => Repo.GetEvenBusines(label))).ToList();
+                var events = Enumerable.Range(0, 4).Select(i => Task.Run(() => Repo.GetEvenBusinesBylabel(label))).ToList();
+                var taken = (await Task.WhenAll(events)).Where(e => e != null).ToList();
+                Assert.All(taken, e => Assert.Equal(StatusBussines.NOTIFY, e.Status));
+                Assert.Equal("e" + round, Assert.Single((await Task.WhenAll(strings)).Where(d => d != "").Concat(taken.Select(e => e.Data))));
+            }
+        }
+
+        [Fact]
+        public async Task StatisticsFailWhenTheDatabaseCannotBeReached()
+        {
+            var repo = new EventsRpaRepository(new MongoDbSettings { ConnectionString = "mongodb://127.0.0.1:1/?serverSelectionTimeoutMS=500", DatabaseName = "backend" });
+            await Assert.ThrowsAsync<TimeoutException>(() => repo.GetEventsLabelAll());
+        }
+
+        [Fact]
         public async Task GetAgentsAllListsEachStoredAgentOnce()
         {
             var mask = Uniq("ag");
@@ -216,7 +239,10 @@ namespace Backend.Tests
             dt.Rows.Add("ana", 30);
             dt.Rows.Add("luis", DBNull.Value);
             using (var adapter = new AdapterBsonDocument { connectionString = settings.ConnectionString, databasename = settings.DatabaseName })
+            {
                 await adapter.SaveDataTableToCollection(dt, name);
+                await adapter.SaveDataTableToCollection(dt.Clone(), name); // no rows: nothing to write
+            }
 
             var docs = await new MongoClient(settings.ConnectionString).GetDatabase(settings.DatabaseName)
                 .GetCollection<BsonDocument>(name).Find(new BsonDocument()).ToListAsync();

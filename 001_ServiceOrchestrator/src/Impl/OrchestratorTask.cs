@@ -104,9 +104,10 @@ namespace Service.Orchestrator.Impl
             {
                 this.OperationsInternal[IdOperation].maxReverse++;
                 GC.SuppressFinalize(this.OrchTask[IdOperation]);
-                // Restarts only this worker, keeping the current ProcessDoWhile, so in loop mode
-                // the retry loops too.
-                await this.RunTaskEvent(IdOperation);
+                // Restarts only this worker. In loop mode the failed loop goes on and is the retry,
+                // so no second loop is started.
+                if (!ProcessDoWhile)
+                    await this.RunTaskEvent(IdOperation);
             }
         }
         /// <summary>
@@ -146,12 +147,12 @@ namespace Service.Orchestrator.Impl
             await Task.FromResult(0);
         }
         /// <summary>
-        /// Polls every MaxDelayTimeThread ms until Status leaves Pending, then throws only if the
-        /// status is Failed.
+        /// Polls every MaxDelayTimeThread ms until Status leaves Pending or every worker has ended,
+        /// then throws only if the status is Failed.
         /// </summary>
         private async Task WaitStatusMaxreverse()
         {
-            while (Status == OperationStatus.Pending)
+            while (Status == OperationStatus.Pending && OrchTask.Any(t => !t.IsCompleted))
             {
                 await Task.Delay(this.orchSettings.Value.MaxDelayTimeThread);
             }

@@ -59,17 +59,20 @@ namespace Service.EventConsumer.Provider
                 try
                 {                    
                     var body = ea.Body.ToArray();
-                    // Handler exceptions are swallowed and the message is still acked, so a
-                    // failing message is removed rather than redelivered.
+                    // A failing message is reported and requeued once; if its redelivery fails
+                    // too, it is dropped.
                     await QueueReceived(Encoding.UTF8.GetString(body));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {  
+                    Console.WriteLine(ex.Message);
+                    channel.BasicNack(deliveryTag: ea.DeliveryTag, multiple: false, requeue: !ea.Redelivered);
+                    return;
                 }
                 channel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);
             };
 
-            // Manual ack mode; the ack inside the handler is what releases each message.
+            // Manual ack mode; the ack or nack inside the handler is what releases each message.
             channel.BasicConsume(queue: queue, autoAck: false, consumer: consumer);            
 
             // Returns once the consumer is registered; messages keep arriving on the channel until
@@ -134,6 +137,7 @@ namespace Service.EventConsumer.Provider
             }
             catch (Exception)
             {
+                throw;
             }
 
             return await Task.FromResult<EventBusiness>(_eventBusiness);
@@ -144,8 +148,9 @@ namespace Service.EventConsumer.Provider
             if (channel == null)
                 return ;
 
-            // Auto-ack on get, so a message whose handler throws is lost, not requeued.
-            bool noAck = true;
+            // Acked only once handled; a message whose handler throws is requeued once, as in
+            // DeQueueAuto, and the error goes to the caller.
+            bool noAck = false;
 
 
             try
@@ -158,14 +163,18 @@ namespace Service.EventConsumer.Provider
                     {
                         var body = result.Body.ToArray();
                         await QueueReceived(Encoding.UTF8.GetString(body));                        
+                        channel.BasicAck(deliveryTag: result.DeliveryTag, multiple: false);
                     }
                     catch (Exception)
                     {
+                        channel.BasicNack(deliveryTag: result.DeliveryTag, multiple: false, requeue: !result.Redelivered);
+                        throw;
                     }
                 }
             }
             catch (Exception)
             {
+                throw;
             }
 
             await Task.FromResult<int>(0);
@@ -191,8 +200,11 @@ namespace Service.EventConsumer.Provider
                     var body = ea.Body.ToArray();
                     await QueueReceived(Encoding.UTF8.GetString(body));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
+                    channel.BasicNack(deliveryTag: ea.DeliveryTag, multiple: false, requeue: !ea.Redelivered);
+                    return;
                 }
                  
                 channel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);

@@ -78,10 +78,10 @@ namespace Service.SmartSrvWeb.Controllers
                 throw new ArgumentException("Tag label is content");
             var page = 1;
 
-            if (!string.IsNullOrEmpty(datamessage.pvl))
-                page = int.Parse(datamessage.pvl);
             try
             {
+                if (!string.IsNullOrEmpty(datamessage.pvl))
+                    page = int.Parse(datamessage.pvl);
                 StatusBussines status = (StatusBussines)Enum.Parse(typeof(StatusBussines), datamessage.content, true);
                 var eventbs = await _agentRpaRepository.GetEvenBusinesByLabel("SigRpa.MCI." + datamessage.label, status, page);
 
@@ -105,10 +105,10 @@ namespace Service.SmartSrvWeb.Controllers
                 throw new ArgumentException("Tag label is content");
             var page = 1;
 
-            if (!string.IsNullOrEmpty(datamessage.pvl))
-                page = int.Parse(datamessage.pvl);
             try
             {
+                if (!string.IsNullOrEmpty(datamessage.pvl))
+                    page = int.Parse(datamessage.pvl);
                 StatusBussines status = (StatusBussines)Enum.Parse(typeof(StatusBussines), datamessage.content, true);
                 var eventbs = await _agentRpaRepository.GetEvenBusinesByOperation(datamessage.idoperation, status, page);
 

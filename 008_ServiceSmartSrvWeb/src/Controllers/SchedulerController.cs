@@ -124,10 +124,6 @@ namespace Service.SmartSrvWeb.Controllers
                     _logger.LogError(ex.Message + " : " + desscheduller.expr);
                 }
 
-                // Retry counter restarts at zero on every save.
-                desscheduller.intentos = 0;
-                await _scheduleRpa.CreateReplaceOneAsync(desscheduller);
-
                 // An empty pvl means no file; the task is still saved with its file name.
                 if (datamessage.pvl != "")
                 {
@@ -136,6 +132,11 @@ namespace Service.SmartSrvWeb.Controllers
                      string targetFile = ResolveInFolder(Path.Combine(folderDest, "TempFileOutSh"), scheduller.file) ?? throw new ArgumentException("Invalid file name: " + scheduller.file);
                      await FileUtils.Base64ToFile(datamessage.pvl, targetFile);
                 }
+
+                // Saved only once its file is written, so a failed write leaves the stored task and
+                // its job as they were. Retry counter restarts at zero on every save.
+                desscheduller.intentos = 0;
+                await _scheduleRpa.CreateReplaceOneAsync(desscheduller);
                 
                 expresion = desscheduller.expr;
                 // Any earlier recurring job of this task is dropped first, so disabling a task or

@@ -22,7 +22,7 @@ namespace Service.EventWssocket.Hanlde
               .SetBasePath(varjson)
               .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
               .Build();
-            if (!string.IsNullOrEmpty(configuration.GetSection("AppCoreSettings:UrlServerHost").Value))
+            if (!string.IsNullOrEmpty(configuration.GetSection("AppCoreSettings:UrlServerWs").Value))
             {
                 urlbase = configuration.GetSection("AppCoreSettings:UrlServerWs").Value;
             }
@@ -63,6 +63,7 @@ namespace Service.EventWssocket.Hanlde
             {
                 if (disposing)
                 {
+                    conectionws?.Dispose();
                 }
 
                 disposedValue = true;

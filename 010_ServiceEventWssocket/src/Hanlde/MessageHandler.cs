@@ -74,7 +74,7 @@ namespace Service.EventWssocket.Hanlde
                 if (sock.Value.State == WebSocketState.Open)
                 {
                     dataSocketMg.typ = "pRe";
-                    await SendMessageAsync(dataSocketMg.socketId, JsonSerializer.Serialize<DataSocketMg>(dataSocketMg));
+                    await SendMessageAsync(sock.Value, JsonSerializer.Serialize<DataSocketMg>(dataSocketMg));
                     blres = true;
                     break;
                 }

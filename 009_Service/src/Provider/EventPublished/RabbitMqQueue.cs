@@ -55,7 +55,7 @@ namespace Service.Provider.EventPublished
 
         public bool Connected()
         {
-            return connection != null;
+            return channel != null;
         }
 
         public void Dispose()

@@ -114,21 +114,20 @@ namespace Service.Mongo.Repository
     #region EventBusiness
 
     /// <summary>
-    /// Takes the first NEW event with this label and switches it to NOTIFY, so the next call gets a
-    /// different one. Returns an empty string when none is left.
+    /// Takes the first NEW event with this label and switches it to NOTIFY in one atomic step, so
+    /// the next call, even a concurrent one, gets a different one. Returns an empty string when
+    /// none is left.
     /// </summary>
     public async Task<string> GetEvenBusines(string label)
     {
       var resp = string.Empty;
-      var message = await _businessRepository.FindOneAsync(filter =>
+      var message = await _businessRepository.FindOneAndUpdateAsync(filter =>
           filter.Label == label
           && filter.Status == StatusBussines.NEW
-      );
+      , Builders<EventBusiness>.Update.Set(filter => filter.Status, StatusBussines.NOTIFY));
       if (message != null)
       {
         resp = message.Data;
-        message.Status = StatusBussines.NOTIFY;
-        await _businessRepository.ReplaceOneAsync(message);
       }
       return resp;
     }
@@ -138,15 +137,10 @@ namespace Service.Mongo.Repository
     /// </summary>
     public async Task<EventBusiness> GetEvenBusinesBylabel(string label)
     {
-      var message = await _businessRepository.FindOneAsync(filter =>
+      var message = await _businessRepository.FindOneAndUpdateAsync(filter =>
           filter.Label == label
           && filter.Status == StatusBussines.NEW
-      );
-      if (message != null)
-      {
-        message.Status = StatusBussines.NOTIFY;
-        await _businessRepository.ReplaceOneAsync(message);
-      }
+      , Builders<EventBusiness>.Update.Set(filter => filter.Status, StatusBussines.NOTIFY));
       return message;
     }
 
@@ -224,9 +218,10 @@ namespace Service.Mongo.Repository
     {
       await _eventRepository.InsertOneAsync(eventRpa);
       var oper = new OperationRpa();
+      var now = DateTime.Now;
       oper.Etiqueta = eventRpa.Lbl;
-      oper.Anio = DateTime.Now.Year;
-      oper.Mes = DateTime.Now.Month;
+      oper.Anio = now.Year;
+      oper.Mes = now.Month;
       oper.Errores = 0;
       oper.Eventos = 0;
       oper.Operaciones = eventRpa.Tpy == "pFe" ? 0 : 1;

@@ -29,8 +29,7 @@ namespace Service.Mongo.Repository
     #region private
     /// <summary>
     /// AllowDiskUse lets large stages spill to disk instead of failing on the server memory limit.
-    /// Errors are printed to the console and the documents read so far are returned, so an empty
-    /// list can mean either no match or a failure.
+    /// Errors are printed to the console and rethrown, so an empty list always means no match.
     /// </summary>
     protected async Task<List<JToken>> GetDataByFilter(string colectionName, PipelineDefinition<BsonDocument, BsonDocument> pipeline)
     {
@@ -60,6 +59,7 @@ namespace Service.Mongo.Repository
       catch (Exception ex)
       {
         Console.WriteLine(ex.Message);
+        throw;
       }
 
       return histAgent;

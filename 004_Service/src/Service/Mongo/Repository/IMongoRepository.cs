@@ -17,6 +17,10 @@ namespace Service.Mongo.Repository
     Task InsertOneAsync(TDocument document);
     Task ReplaceOneAsync(TDocument document);
     /// <summary>
+    /// Applies update to the first match in one atomic step and returns it as updated, or null.
+    /// </summary>
+    Task<TDocument> FindOneAndUpdateAsync(Expression<Func<TDocument, bool>> filterExpression, UpdateDefinition<TDocument> update);
+    /// <summary>
     /// Inserts a document without id (giving it one) or replaces the stored one of its id.
     /// </summary>
     Task CreateReplaceOneAsync(TDocument document);

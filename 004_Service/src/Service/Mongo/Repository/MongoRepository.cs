@@ -54,6 +54,11 @@ namespace Service.Mongo.Repository
       await _collection.ReplaceOneAsync(doc => doc.Id == document.Id, document);
     }
 
+    public async Task<TDocument> FindOneAndUpdateAsync(Expression<Func<TDocument, bool>> filterExpression, UpdateDefinition<TDocument> update)
+    {
+      return await _collection.FindOneAndUpdateAsync(filterExpression, update, new FindOneAndUpdateOptions<TDocument> { ReturnDocument = ReturnDocument.After });
+    }
+
     public async Task CreateReplaceOneAsync(TDocument document)
     {
       if (document.Id == ObjectId.Empty)

@@ -17,8 +17,8 @@ namespace Welvaza.Magic.MongoAccess.Impl
    
     /// <summary>
     /// Inserts every row of dt as one document in collectionname, keyed by column name, with DBNull
-    /// cells stored as BSON null. Each call builds its own client from connectionString and
-    /// databasename, so both must be set first.
+    /// cells stored as BSON null; a table without rows writes nothing. Each call builds its own
+    /// client from connectionString and databasename, so both must be set first.
     /// </summary>
     public async Task SaveDataTableToCollection(DataTable dt, string collectionname)
     {
@@ -33,7 +33,8 @@ namespace Welvaza.Magic.MongoAccess.Impl
           var dictionary = dr.Table.Columns.Cast<DataColumn>().ToDictionary(col => col.ColumnName, col => dr[col.ColumnName] != DBNull.Value ? dr[col.ColumnName] : BsonNull.Value);
           batch.Add(new BsonDocument(dictionary));
         }
-        await mongoCollection.InsertManyAsync(batch.AsEnumerable());
+        if (batch.Count > 0)
+          await mongoCollection.InsertManyAsync(batch.AsEnumerable());
         GC.SuppressFinalize(batch);
         GC.SuppressFinalize(mongoDatabase);
         GC.SuppressFinalize(mongoCollection);
