@@ -11,13 +11,3 @@ namespace Service.Model.ModelPartial
         public string Descripcion { get; set; }
     }
 }
-
-namespace Service.DataAccess
-{
-    /// <summary>
-    /// Data access handle that TestDataAccess creates.
-    /// </summary>
-    public class DataObject
-    {
-    }
-}

@@ -1,0 +1,9 @@
+namespace Service.DataAccess
+{
+    /// <summary>
+    /// Data access handle that TestDataAccess creates.
+    /// </summary>
+    public class DataObject
+    {
+    }
+}
