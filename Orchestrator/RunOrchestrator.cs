@@ -18,7 +18,7 @@ namespace Service.Orchestrator
         private readonly IOrchestratorTask _objRunning = null;
         protected IOptions<OrchSettings> _orchSettings = null;
 
-        private bool doRunOschestrator = false;
+        private bool doRunOrchestrator = false;
 
         public RunOrchestrator(IOptions<OrchSettings> taskConfig, ILogger<RunOrchestrator> logger, IOrchestratorTask objRunning)
         {
@@ -33,7 +33,7 @@ namespace Service.Orchestrator
         /// </summary>
         public async Task LoadEvent(Func<Task> func, bool doRun)
         {
-            doRunOschestrator = doRun;
+            doRunOrchestrator = doRun;
             await _objRunning.Initialize(func, _orchSettings.Value.MaxThread);
         }
         /// <summary>
@@ -56,7 +56,7 @@ namespace Service.Orchestrator
         /// </summary>
         public async Task StartAsync(System.Threading.CancellationToken cancellationToken)
         {
-            await _objRunning.Start(doRunOschestrator);
+            await _objRunning.Start(doRunOrchestrator);
         }
         /// <summary>
         /// Stopping waits for the workers rather than cancelling them.

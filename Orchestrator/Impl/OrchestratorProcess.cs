@@ -16,12 +16,7 @@ namespace Service.Orchestrator.Impl
         /// One EventOrchestrator per slot. Only the slot at indexproces runs, and a failure moves
         /// on to the next slot.
         /// </summary>
-        private readonly List
-           
-            <IOperation
-                    <Generic.IParameter
-                        >
-                > OperationsInternal;
+        private readonly List<IOperation<IParameter>> OperationsInternal;
 
         private bool ProcessDoWhile = false;
         int indexproces = 0;

@@ -14,8 +14,7 @@ namespace Service.Orchestrator.Impl
         /// <summary>
         /// Keeps the operations in the order given.
         /// </summary>
-        public OrchestratorT
-            (params IOperation<IParameter>[] operations)
+        public OrchestratorT(params IOperation<IParameter>[] operations)
         {
             Operations = new List<IOperation<IParameter>>();
             foreach (var item in operations)

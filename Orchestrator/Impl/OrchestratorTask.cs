@@ -41,7 +41,7 @@ namespace Service.Orchestrator.Impl
         /// <summary>
         /// Set by Initialize; without it, Stop and WaitStop return at once.
         /// </summary>
-        private bool initiliced = false;
+        private bool initialized = false;
         /// <summary>
         /// Prefixes log lines so that output from several instances can be told apart.
         /// </summary>
@@ -59,7 +59,7 @@ namespace Service.Orchestrator.Impl
         {
             OrchTask = new Task[Process];
             OperationsInternal = new List<IOperation<IParameter>>();
-            initiliced = true;
+            initialized = true;
             await Task.FromResult(0);
         }
 
@@ -119,7 +119,7 @@ namespace Service.Orchestrator.Impl
             this.ProcessDoWhile = false;
             Status = OperationStatus.Reversed;
             // The flag and status change even when nothing was initialized.
-            if (!initiliced)
+            if (!initialized)
                 return;
 
             createTrace.LogInformation($"[{IdGuid}] Deteniendo TasksOrchestrator para [{OrchTask.Count().ToString()}] hilos de : {OperationsInternal[0].EventsExecute[0].Method.Name}");
@@ -136,7 +136,7 @@ namespace Service.Orchestrator.Impl
         /// </summary>
         public async Task WaitStop()
         {
-            if (!initiliced)
+            if (!initialized)
                 return;
 
             createTrace.LogInformation($"[{IdGuid}] Esperando TasksOrchestrator para [{OrchTask.Count().ToString()}] hilos de : {OperationsInternal[0].EventsExecute[0].Method.Name}");
@@ -212,7 +212,7 @@ namespace Service.Orchestrator.Impl
         private async Task Run()
         {
             int index = 0;
-            foreach (var opetarion in OperationsInternal)
+            foreach (var operation in OperationsInternal)
             {
                 if (OrchTask[index] != null)
                     GC.SuppressFinalize(OrchTask[index]);

@@ -118,7 +118,7 @@ namespace Service.common.Utils
 
         public class PropertyAudit<TParent> where TParent : class
         {
-            public static void Assing(TParent parent)
+            public static void Assign(TParent parent)
             {
                 var parentProperties = parent.GetType().GetProperties();
                 foreach (var parentProperty in parentProperties)

@@ -212,7 +212,7 @@ namespace Backend.Tests
             ObjetUtils.PropertyCopier<Parent, Parent>.Copy(from, to);
             Assert.Equal(("a", 3), (to.Name, to.Age));
             var audit = new Audit { FechaAudit = new DateTime(2020, 1, 2) };
-            ObjetUtils.PropertyAudit<Audit>.Assing(audit);
+            ObjetUtils.PropertyAudit<Audit>.Assign(audit);
             Assert.InRange(audit.FechaAudit, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
