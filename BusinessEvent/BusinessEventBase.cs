@@ -77,7 +77,7 @@ namespace Service.BusinessEvent
                     if (eventBusiness.IdOperation == 0 && nameQueue == "eventbusiness")
                     {
                         services = servicesActive.Value.Where(a => a.ServiceOperationEnd.IdServiceOperation != 0)
-                                                       .Select(b => new ServiceOperation() { IdServiceOperation = 0, QueUe = b.ServiceOperationEnd.QueUe })
+                                                       .Select(b => new ServiceOperation() { IdServiceOperation = 0, Queue = b.ServiceOperationEnd.Queue })
                                                        .ToList()
                                                        .Distinct();
                         await BroadcastEvent(services, eventBusiness);
@@ -96,7 +96,7 @@ namespace Service.BusinessEvent
                                                          && a.ServiceOperationEnd.Activo
                                                          && a.ServiceOperationIni.IdServiceOperation == eventBusiness.IdOperation
                                                          && a.ServiceOperationVal.IdServiceOperation == idOperationCurrent)
-                                                    .Select(b => new ServiceOperation() { IdServiceOperation = b.ServiceOperationEnd.IdServiceOperation, QueUe = b.ServiceOperationEnd.QueUe })
+                                                    .Select(b => new ServiceOperation() { IdServiceOperation = b.ServiceOperationEnd.IdServiceOperation, Queue = b.ServiceOperationEnd.Queue })
                                                     .ToList()
                                                     .Distinct();
 
@@ -125,7 +125,7 @@ namespace Service.BusinessEvent
 
             foreach (ServiceOperation item in servicesActives)
             {
-                 await eventBusinessPublished.EventPublishedAsync(eventBusiness, item.QueUe);
+                 await eventBusinessPublished.EventPublishedAsync(eventBusiness, item.Queue);
             }
         }
 
@@ -139,7 +139,7 @@ namespace Service.BusinessEvent
             servicesActive = new Lazy<List<WorkFlowOperation>>(() => listW);
             GC.SuppressFinalize(listW);
             idOperationCurrent = 0;
-            var serviceCurrent = servicesActive.Value.Where(a => a.ServiceOperationVal.QueUe == nameQueue && a.ServiceOperationVal.Activo).Select(b => new ServiceOperation() { IdServiceOperation = b.ServiceOperationVal.IdServiceOperation, QueUe = b.ServiceOperationVal.QueUe }).ToList();
+            var serviceCurrent = servicesActive.Value.Where(a => a.ServiceOperationVal.Queue == nameQueue && a.ServiceOperationVal.Activo).Select(b => new ServiceOperation() { IdServiceOperation = b.ServiceOperationVal.IdServiceOperation, Queue = b.ServiceOperationVal.Queue }).ToList();
             if (serviceCurrent != null)
                 idOperationCurrent = serviceCurrent.Count() > 0 ? serviceCurrent[0].IdServiceOperation : 0;
             await Task.FromResult(0);
@@ -149,7 +149,7 @@ namespace Service.BusinessEvent
         /// The queue name and mode must be set before loading, since the load matches operations on
         /// nameQueue.
         /// </summary>
-        public async Task InitilizeConsumeAuto(string queue)
+        public async Task InitializeConsumeAuto(string queue)
         {
             nameQueue = queue;
             InitAuto = true;
@@ -157,7 +157,7 @@ namespace Service.BusinessEvent
             await DeQueueAuto(queue);
         }
 
-        public async Task InitilizeConsumeCustom(string queue)
+        public async Task InitializeConsumeCustom(string queue)
         {
             nameQueue = queue;
             InitAuto = false;

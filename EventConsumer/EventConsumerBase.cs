@@ -16,7 +16,7 @@ namespace Service.EventConsumer {
 
         public EventConsumerBase()
         {
-            providerConsume = new FactoryProviderConsume().BuildSProviderConsume();
+            providerConsume = new FactoryProviderConsume().BuildProviderConsume();
             // Subscribes before any consume call so the first delivered message already reaches
             // ProcessEventConsume.
             providerConsume?.EvenBusiness += ProcessEventConsume;
@@ -27,7 +27,7 @@ namespace Service.EventConsumer {
 
         public EventConsumerBase(string uri)
         {
-            providerConsume = new FactoryProviderConsume().BuildSProviderConsume(uri);
+            providerConsume = new FactoryProviderConsume().BuildProviderConsume(uri);
             providerConsume?.EvenBusiness += ProcessEventConsume;
             connected = providerConsume?.Connected() ?? false;
         }

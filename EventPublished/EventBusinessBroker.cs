@@ -13,7 +13,7 @@ namespace Service.EventPublished
         /// Built from appsettings.json when the broker is created; this can be null if the driver
         /// is not rabbitmq.
         /// </summary>
-        private readonly IProviderQueue providerQueue = new FactoryProviderQueue().BuildSProviderQueue();
+        private readonly IProviderQueue providerQueue = new FactoryProviderQueue().BuildProviderQueue();
 
         public void Dispose()
         {

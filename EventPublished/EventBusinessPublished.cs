@@ -17,7 +17,7 @@ namespace Service.EventPublished
         public EventBusinessPublished(string uri)
         {
             // Null unless the uri contains "amqp:".
-            providerQueue = new FactoryProviderQueue().BuildSProviderQueue(uri);
+            providerQueue = new FactoryProviderQueue().BuildProviderQueue(uri);
         }
 
         public void Dispose()

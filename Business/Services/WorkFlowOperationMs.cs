@@ -25,17 +25,17 @@ namespace Service.Business.Services
                 ServiceOperationIni= new ServiceOperation{
                                 IdServiceOperation= 50,
                                 Activo  = true,
-                                QueUe= "datos"
+                                Queue= "datos"
                 },
                 ServiceOperationVal= new ServiceOperation{
                                 IdServiceOperation = 0,
                                 Activo  = true,
-                                QueUe= "eventbusiness"
+                                Queue= "eventbusiness"
                 },
                 ServiceOperationEnd= new ServiceOperation{
                                 IdServiceOperation = 2,
                                 Activo  = true,
-                                QueUe= "notificacion"
+                                Queue= "notificacion"
                 },
 
             },
@@ -44,17 +44,17 @@ namespace Service.Business.Services
                 ServiceOperationIni= new ServiceOperation{
                                 IdServiceOperation= 1,
                                 Activo  = true,
-                                QueUe= "datos"
+                                Queue= "datos"
                 },
                 ServiceOperationVal= new ServiceOperation{
                                 IdServiceOperation = 2,
                                 Activo  = true,
-                                QueUe= "notificacion"
+                                Queue= "notificacion"
                 },
                 ServiceOperationEnd= new ServiceOperation{
                                 IdServiceOperation = 3,
                                 Activo  = true,
-                                QueUe= "seguridad"
+                                Queue= "seguridad"
                 },
 
             }

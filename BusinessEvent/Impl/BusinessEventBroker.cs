@@ -23,7 +23,7 @@ namespace Service.BusinessEvent.Impl
         public async Task StartConsumeAuto()
         {
             // This queue name turns on the broadcast of IdOperation 0 events in the base class.
-            await InitilizeConsumeAuto("eventbusiness");
+            await InitializeConsumeAuto("eventbusiness");
         }
                
         public new void Dispose()
@@ -33,7 +33,7 @@ namespace Service.BusinessEvent.Impl
 
         public async Task StartConsumeCustom(string queue)
         {
-             await InitilizeConsumeCustom(queue);
+             await InitializeConsumeCustom(queue);
         }
     }
 }

@@ -36,12 +36,12 @@ namespace Service.BusinessEvent.Impl
 
         public async Task StartConsumeAuto()
         {
-            await InitilizeConsumeAuto("notificacion");
+            await InitializeConsumeAuto("notificacion");
         }
 
         public async Task StartConsumeCustom(string queue)
         {
-            await InitilizeConsumeCustom(queue);
+            await InitializeConsumeCustom(queue);
         }
     }
 }

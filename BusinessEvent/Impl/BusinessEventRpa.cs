@@ -44,12 +44,12 @@ namespace Service.BusinessEvent.Impl
         public async Task StartConsumeAuto()
         {
             // Uses the same "notificacion" queue as BusinessEventNotify.
-            await InitilizeConsumeAuto("notificacion");
+            await InitializeConsumeAuto("notificacion");
         }
 
         public async Task StartConsumeCustom(string queue)
         {
-            await InitilizeConsumeCustom(queue);
+            await InitializeConsumeCustom(queue);
         }
 
         public bool Connected() { return connected; }

@@ -9,7 +9,7 @@ namespace Service.EventConsumer.Factory
     /// </summary>
     public class FactoryProviderConsume
     {
-        public IProviderConsume BuildSProviderConsume()
+        public IProviderConsume BuildProviderConsume()
         {
             // The settings file is optional and not reloaded on change.
             var configuration = new ConfigurationBuilder()
@@ -37,7 +37,7 @@ namespace Service.EventConsumer.Factory
             }
         }
 
-        public IProviderConsume BuildSProviderConsume(string uri)
+        public IProviderConsume BuildProviderConsume(string uri)
         {
             if (uri.IndexOf("amqp:") >= 0)
             {

@@ -19,7 +19,7 @@ namespace Service.EventConsumer.Provider
         {
             using (var baseHelper = new MQBaseHelper(host, username, password, port))
             {
-                connection =  baseHelper.GetDatabase();                
+                connection =  baseHelper.GetConnection();                
             }           
 
             if (connection == null)
@@ -32,7 +32,7 @@ namespace Service.EventConsumer.Provider
         {
             using (var baseHelper = new MQBaseHelper())
             {
-                connection = baseHelper.GetDatabase(uri);   
+                connection = baseHelper.GetConnection(uri);   
             }
 
             if (connection == null)
@@ -99,8 +99,7 @@ namespace Service.EventConsumer.Provider
         {
             if (evenBusiness != null)
             {
-                var obj_Serilized =  JsonSerializer.Deserialize<EventBusiness>(message);
-                await evenBusiness(obj_Serilized);
+                await evenBusiness(JsonSerializer.Deserialize<EventBusiness>(message));
             }
         }
 

@@ -6,7 +6,7 @@ namespace Service.EventPublished.Factory
 {
     public class FactoryProviderQueue
     {
-        public IProviderQueue BuildSProviderQueue()
+        public IProviderQueue BuildProviderQueue()
         {
             // The file is optional, but a missing driver or port key throws below.
             IConfigurationBuilder builder = new ConfigurationBuilder()
@@ -25,7 +25,7 @@ namespace Service.EventPublished.Factory
             return null;
         }
 
-        public IProviderQueue BuildSProviderQueue(string uri)
+        public IProviderQueue BuildProviderQueue(string uri)
         {
             if (uri.IndexOf("amqp:") >= 0) return new RabbitMqQueue(uri);
             return null;

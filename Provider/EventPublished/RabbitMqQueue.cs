@@ -20,9 +20,9 @@ namespace Service.Provider.EventPublished
 
         public RabbitMqQueue(string host, string username, string password, int port)
         {
-            using (var database = new MQBaseHelper(host, username, password, port))
+            using (var baseHelper = new MQBaseHelper(host, username, password, port))
             {
-                connection = database.GetDatabase();
+                connection = baseHelper.GetConnection();
             }
 
             channel = connection.CreateModel();
@@ -36,9 +36,9 @@ namespace Service.Provider.EventPublished
         {
             try
             {
-                using (var database = new MQBaseHelper())
+                using (var baseHelper = new MQBaseHelper())
                 {
-                    connection = database.GetDatabase(uri);
+                    connection = baseHelper.GetConnection(uri);
                 }
 
                 // A failed connect leaves channel null, so QueueMessageAsync quietly does nothing

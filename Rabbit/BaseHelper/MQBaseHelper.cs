@@ -21,7 +21,7 @@ namespace Service.Rabbit.BaseHelper
             factory = new ConnectionFactory { DispatchConsumersAsync = true };
         }
 
-        public IConnection GetDatabase()
+        public IConnection GetConnection()
         {
             try
             {
@@ -33,7 +33,7 @@ namespace Service.Rabbit.BaseHelper
             }
         }
 
-        public IConnection GetDatabase(string uri)
+        public IConnection GetConnection(string uri)
         {
             try
             {

@@ -39,7 +39,7 @@ namespace Backend.Tests
             Console.SetOut(new Tee(console, output));
             Host = Service.Program.BuildBroker(new string[0]);
             Uri = Host.Services.GetRequiredService<IConfiguration>()["connectionsQueue:uri"];
-            connection = new MQBaseHelper().GetDatabase(Uri);
+            connection = new MQBaseHelper().GetConnection(Uri);
             channel = connection.CreateModel();
             foreach (var queue in new[] { "eventbusiness", "notificacion", "seguridad", "datos" })
             {

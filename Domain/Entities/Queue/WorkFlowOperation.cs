@@ -15,6 +15,6 @@ namespace Service.Domain.Entities.Queue
     {
         public int IdServiceOperation { get; set; }
         public bool Activo { get; set; }
-        public string QueUe { get; set; }
+        public string Queue { get; set; }
     }
 }
