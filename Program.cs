@@ -64,7 +64,7 @@ namespace Service
             services.AddSingleton<AgentRpaRepository>();
             services.AddSingleton<EventsRpaRepository>();
             services.AddSingleton<IBusinessEventRpa>(new BusinessEventRpa(builder.Configuration["connectionsQueue:uri"]));
-            services.AddWebSocketManagerRomm();
+            services.AddWebSocketManagerRoom();
             services.AddHangfire(configuration => configuration.UseInMemoryStorage());
             services.AddHangfireServer(options => options.SchedulePollingInterval = TimeSpan.FromSeconds(1));
             services.AddSingleton<EventSchedulerRpa>();

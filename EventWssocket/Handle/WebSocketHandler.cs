@@ -61,7 +61,7 @@ namespace Service.EventWssocket.Handle
             return await Task.FromResult(intcantsoc);
         }
 
-        public async Task SendMessageToFirtAsync(string message)
+        public async Task SendMessageToFirstAsync(string message)
         {
             string KeySock = string.Empty;
             foreach (var pair in WebSocketConnectionManager.GetAll())

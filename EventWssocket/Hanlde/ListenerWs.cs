@@ -17,9 +17,8 @@ namespace Service.EventWssocket.Hanlde
         private readonly string urlbase;
         public ListenerWs()
         {
-            string varjson = Directory.GetCurrentDirectory();
             IConfigurationRoot configuration = new ConfigurationBuilder()
-              .SetBasePath(varjson)
+              .SetBasePath(Directory.GetCurrentDirectory())
               .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
               .Build();
             if (!string.IsNullOrEmpty(configuration.GetSection("AppCoreSettings:UrlServerWs").Value))

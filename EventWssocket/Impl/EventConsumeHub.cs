@@ -45,7 +45,7 @@ namespace Service.EventWssocket.Impl
         /// Fires immediately, then every 10 s. Callbacks can overlap if LoadAsyncHub takes longer
         /// than 10 s, since .Wait() blocks the timer thread.
         /// </summary>
-        private void StarTimerValid()
+        private void StartTimerValid()
         {
             if (_timer == null)
                 _timer = new Timer(UpdateConnectDoWork, null, TimeSpan.Zero,
@@ -297,7 +297,7 @@ namespace Service.EventWssocket.Impl
 
             // The timer is started even when the connection fails, so it keeps retrying. The null
             // check keeps a single timer.
-            StarTimerValid();
+            StartTimerValid();
 
         }
 
@@ -383,21 +383,21 @@ namespace Service.EventWssocket.Impl
                         }
                     case "pSa":
                         {
-                            var folderrpathcap = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+                            var folderpathcap = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
                             // Tries up to three ancestor folders for SmartRuntimeCaptura.exe. Each
                             // fallback cuts at the last separator before the previous cut, so for
                             // "C:\a\b\c\d" the candidates are "C:\a\b\c", "C:\a\b", then "C:\a".
                             // The third candidate is used without checking that the exe exists
                             // there, and LastIndexOf returning -1 on a path without "\" makes
                             // Substring throw.
-                            var folderruntimepathcap = folderrpathcap.Substring(0, folderrpathcap.LastIndexOf("\\"));
+                            var folderruntimepathcap = folderpathcap.Substring(0, folderpathcap.LastIndexOf("\\"));
 
                             if (!File.Exists(Path.Combine(folderruntimepathcap, "SmartRuntimeCaptura.exe")))
                             {
-                                folderruntimepathcap = folderrpathcap.Substring(0, folderruntimepathcap.LastIndexOf("\\"));
+                                folderruntimepathcap = folderpathcap.Substring(0, folderruntimepathcap.LastIndexOf("\\"));
                                 if (!File.Exists(Path.Combine(folderruntimepathcap, "SmartRuntimeCaptura.exe")))
                                 {
-                                    folderruntimepathcap = folderrpathcap.Substring(0, folderruntimepathcap.LastIndexOf("\\"));
+                                    folderruntimepathcap = folderpathcap.Substring(0, folderruntimepathcap.LastIndexOf("\\"));
                                 }
                             }
 
@@ -445,14 +445,14 @@ namespace Service.EventWssocket.Impl
                 {
                     case "pSa":
                         {
-                            var folderrDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-                            var folderruntime = folderrDest.Substring(0, folderrDest.LastIndexOf("\\"));
+                            var folderDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+                            var folderruntime = folderDest.Substring(0, folderDest.LastIndexOf("\\"));
                             if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                             {
-                                folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                                 {
-                                    folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                    folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 }
 
                             }
@@ -505,14 +505,14 @@ namespace Service.EventWssocket.Impl
                             if (await _messageHandler.ExecuteRuntime(dataSocketMg))
                                 break;
 
-                            var folderrDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-                            var folderruntime = folderrDest.Substring(0, folderrDest.LastIndexOf("\\"));
+                            var folderDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+                            var folderruntime = folderDest.Substring(0, folderDest.LastIndexOf("\\"));
                             if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                             {
-                                folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                                 {
-                                    folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                    folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 }
                             }
 
@@ -530,14 +530,14 @@ namespace Service.EventWssocket.Impl
                         break;
                     case "pSa":
                         {
-                            var folderrDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-                            var folderruntime = folderrDest.Substring(0, folderrDest.LastIndexOf("\\"));
+                            var folderDest = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+                            var folderruntime = folderDest.Substring(0, folderDest.LastIndexOf("\\"));
                             if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                             {
-                                folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 if (!File.Exists(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe")))
                                 {
-                                    folderruntime = folderrDest.Substring(0, folderruntime.LastIndexOf("\\"));
+                                    folderruntime = folderDest.Substring(0, folderruntime.LastIndexOf("\\"));
                                 }
 
                             }

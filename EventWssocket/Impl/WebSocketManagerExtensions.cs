@@ -15,7 +15,7 @@ namespace Service.EventWssocket.Impl
             services.AddSingleton<MessageHandler>();
             return services;
         }
-        public static IServiceCollection AddWebSocketManagerRomm(this IServiceCollection services)
+        public static IServiceCollection AddWebSocketManagerRoom(this IServiceCollection services)
         {
             services.AddSingleton<ConnectionManager>();
             services.AddSingleton<ServerAgentRpaHub>();
