@@ -25,12 +25,12 @@ namespace Service.Business.Services
         {
             try
             {
-                string bOpDoneSuccessfully;
+                string id;
                 using (var repository = new CatalogotablaRepository())
                 {
                     // The result string from the repository is passed back unchanged to the
                     // caller.
-                    bOpDoneSuccessfully = await repository.Add(entity);
+                    id = await repository.Add(entity);
                     
                  
                     // Publishes only after the repository call returns; if Add throws, no event is
@@ -39,7 +39,7 @@ namespace Service.Business.Services
                    
                 }
 
-                return bOpDoneSuccessfully;
+                return id;
             }
             catch (Exception ex)
             {

@@ -8,7 +8,7 @@ namespace Service.Mongo.Repository
 {
   public class AgentRpaRepository
   {
-    #region Contructor
+    #region Constructor
 
     readonly IMongoRepository<AgentRpa> _agentRepository;
     readonly IMongoRepository<OperationRpa> _operationRpa;
@@ -92,9 +92,9 @@ namespace Service.Mongo.Repository
       return await _scheduleRpa.FindByIdAsync(schedulerId);
     }
 
-    public async Task SetSchedulerRpa(SchedulerRpa desscheduller)
+    public async Task SetSchedulerRpa(SchedulerRpa schedulerRpa)
     {
-      await _scheduleRpa.CreateReplaceOneAsync(desscheduller);
+      await _scheduleRpa.CreateReplaceOneAsync(schedulerRpa);
     }
 
     #endregion

@@ -10,7 +10,7 @@ namespace Service.Mongo.Repository
 {
   public class AggregateRepository : IDisposable
   {
-    #region Contructor
+    #region Constructor
     /// <summary>
     /// One client and database handle per instance, created in the constructor.
     /// </summary>
@@ -33,7 +33,7 @@ namespace Service.Mongo.Repository
     /// </summary>
     protected async Task<List<JToken>> GetDataByFilter(string colectionName, PipelineDefinition<BsonDocument, BsonDocument> pipeline)
     {
-      List<JToken> histAgent = new List<JToken>();
+      List<JToken> results = new List<JToken>();
       try
       {
         var collection = database.GetCollection<BsonDocument>(colectionName);
@@ -51,7 +51,7 @@ namespace Service.Mongo.Repository
               {
                 SetValueBson(jObj, element);
               }
-              histAgent.Add(jObj);
+              results.Add(jObj);
             }
           }
         }
@@ -62,7 +62,7 @@ namespace Service.Mongo.Repository
         throw;
       }
 
-      return histAgent;
+      return results;
     }
 
     /// <summary>

@@ -79,38 +79,38 @@ namespace Service.SmartSrvWeb.Controllers
             try
             {
 
-                Scheduler scheduller = JsonSerializer.Deserialize<Scheduler>(datamessage.header);
-                SchedulerRpa desscheduller = new SchedulerRpa();
-                ObjetUtils.PropertyCopier<Scheduler, SchedulerRpa>.Copy(scheduller, desscheduller);
+                Scheduler scheduler = JsonSerializer.Deserialize<Scheduler>(datamessage.header);
+                SchedulerRpa schedulerRpa = new SchedulerRpa();
+                ObjetUtils.PropertyCopier<Scheduler, SchedulerRpa>.Copy(scheduler, schedulerRpa);
                 // Without an id the repository call below decides the new id; with one, the stored
                 // task of that id is replaced.
-                if (!string.IsNullOrEmpty(scheduller.id)) desscheduller.Id = new ObjectId(scheduller.id);
+                if (!string.IsNullOrEmpty(scheduler.id)) schedulerRpa.Id = new ObjectId(scheduler.id);
                 // dateHour must parse in the server culture; a parse failure ends in the outer
                 // catch and nothing is saved.
-                DateTime dateTime = DateTime.Parse(desscheduller.dateHour);
+                DateTime dateTime = DateTime.Parse(schedulerRpa.dateHour);
                 try
                 {
                     // Builds a five-field cron string (minute hour day month weekday). Types "0",
                     // "6", "7" and unknown types leave expr as received from the client.
-                    switch (desscheduller.typeEj)
+                    switch (schedulerRpa.typeEj)
                     {
                         case "1"://---mins;
-                            desscheduller.expr = string.Format("*/{0} * * * *", desscheduller.value);
+                            schedulerRpa.expr = string.Format("*/{0} * * * *", schedulerRpa.value);
                             break;
                         case "2"://--hours
-                            desscheduller.expr = string.Format("{0} */{1} * * *", dateTime.Minute.ToString(), desscheduller.value);
+                            schedulerRpa.expr = string.Format("{0} */{1} * * *", dateTime.Minute.ToString(), schedulerRpa.value);
                             break;
                         case "3"://--diario
-                            desscheduller.expr = string.Format("{0} {1} */1 * *", dateTime.Minute.ToString(), dateTime.Hour.ToString());
+                            schedulerRpa.expr = string.Format("{0} {1} */1 * *", dateTime.Minute.ToString(), dateTime.Hour.ToString());
                             break;
                         case "4"://--week
                             // value is the weekday field; 10:15 with value 1 gives "15 10 * * 1".
-                            desscheduller.expr = string.Format("{0} {1} * * {2}", dateTime.Minute.ToString(), dateTime.Hour.ToString(), desscheduller.value);
+                            schedulerRpa.expr = string.Format("{0} {1} * * {2}", dateTime.Minute.ToString(), dateTime.Hour.ToString(), schedulerRpa.value);
                             break;
                         case "5"://--month
                             // value is the month field; 10:15 on day 4 with value 3 gives "15 10 4
                             // 3 *".
-                            desscheduller.expr = string.Format("{0} {1} {2} {3} *", dateTime.Minute.ToString(), dateTime.Hour.ToString(), dateTime.Day.ToString(), desscheduller.value);
+                            schedulerRpa.expr = string.Format("{0} {1} {2} {3} *", dateTime.Minute.ToString(), dateTime.Hour.ToString(), dateTime.Day.ToString(), schedulerRpa.value);
                             break;
                         case "6":
                             break;
@@ -121,7 +121,7 @@ namespace Service.SmartSrvWeb.Controllers
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex.Message + " : " + desscheduller.expr);
+                    _logger.LogError(ex.Message + " : " + schedulerRpa.expr);
                 }
 
                 // An empty pvl means no file; the task is still saved with its file name.
@@ -129,37 +129,37 @@ namespace Service.SmartSrvWeb.Controllers
                 {
                      // ResolveInFolder returns null when the name leads outside TempFileOutSh, so
                      // such names throw instead of being written.
-                     string targetFile = ResolveInFolder(Path.Combine(folderDest, "TempFileOutSh"), scheduller.file) ?? throw new ArgumentException("Invalid file name: " + scheduller.file);
+                     string targetFile = ResolveInFolder(Path.Combine(folderDest, "TempFileOutSh"), scheduler.file) ?? throw new ArgumentException("Invalid file name: " + scheduler.file);
                      await FileUtils.Base64ToFile(datamessage.pvl, targetFile);
                 }
 
                 // Saved only once its file is written, so a failed write leaves the stored task and
                 // its job as they were. Retry counter restarts at zero on every save.
-                desscheduller.intentos = 0;
-                await _scheduleRpa.CreateReplaceOneAsync(desscheduller);
+                schedulerRpa.intentos = 0;
+                await _scheduleRpa.CreateReplaceOneAsync(schedulerRpa);
                 
-                expresion = desscheduller.expr;
+                expresion = schedulerRpa.expr;
                 // Any earlier recurring job of this task is dropped first, so disabling a task or
                 // turning it into a one-off stops the old schedule.
-                _recurringJobs.RemoveIfExists(desscheduller.Id.ToString());
-                if (desscheduller.enable == 1)
+                _recurringJobs.RemoveIfExists(schedulerRpa.Id.ToString());
+                if (schedulerRpa.enable == 1)
                 {
                     // A one-off dated in the past (server local time) falls into the else branch
                     // and is registered with whatever expr it carries.
-                    if (desscheduller.typeEj == "0" && dateTime > DateTime.Now)  //unico
+                    if (schedulerRpa.typeEj == "0" && dateTime > DateTime.Now)  //unico
                     {
-                        _backgroundJobs.Schedule(() => _eventSchedulerRpa.RunLabelClient(desscheduller.Id.ToString(), false), dateTime);
+                        _backgroundJobs.Schedule(() => _eventSchedulerRpa.RunLabelClient(schedulerRpa.Id.ToString(), false), dateTime);
                     }
                     else
                     {
                         // An empty expr registers nothing; recurrence is evaluated in the server's
                         // local time zone.
-                        if (desscheduller.expr != "") _recurringJobs.AddOrUpdate(desscheduller.Id.ToString(), () => _eventSchedulerRpa.RunLabelClient(desscheduller.Id.ToString(), false), desscheduller.expr, TimeZoneInfo.Local); //*/5 * * * * -->each 5 min --> * 2 4 4 * -->minutes:-2 hours:4  day-namth:4 -->2%59 4%23 1%7(lun) 
+                        if (schedulerRpa.expr != "") _recurringJobs.AddOrUpdate(schedulerRpa.Id.ToString(), () => _eventSchedulerRpa.RunLabelClient(schedulerRpa.Id.ToString(), false), schedulerRpa.expr, TimeZoneInfo.Local); //*/5 * * * * -->each 5 min --> * 2 4 4 * -->minutes:-2 hours:4  day-namth:4 -->2%59 4%23 1%7(lun) 
                     }
 
                 }
 
-                return await Task.FromResult(Ok(desscheduller.Id.ToString()));
+                return await Task.FromResult(Ok(schedulerRpa.Id.ToString()));
             }
             catch (Exception ex)
             {
@@ -183,8 +183,7 @@ namespace Service.SmartSrvWeb.Controllers
             {
                 // pvl carries the task id; a lookup error is only logged and leads to the "faild"
                 // reply.
-                var filre = await _scheduleRpa.FindByIdAsync(datamessage.pvl); //search python task;
-                tasks = filre;
+                tasks = await _scheduleRpa.FindByIdAsync(datamessage.pvl); //search python task;
             }
             catch (Exception ex)
             {
@@ -220,8 +219,7 @@ namespace Service.SmartSrvWeb.Controllers
             {
                 // pvl carries the task id; when nothing is found an empty DataSocketMg is
                 // returned.
-                var filre = await _scheduleRpa.FindByIdAsync(datamessage.pvl); //search python task;
-                tasks = filre;
+                tasks = await _scheduleRpa.FindByIdAsync(datamessage.pvl); //search python task;
             }
             catch (Exception ex)
             {
@@ -238,13 +236,13 @@ namespace Service.SmartSrvWeb.Controllers
                 // A file name leading outside the folder, or a missing file, yields an empty pvl
                 // instead of an error.
                 string? taskFilePath = ResolveInFolder(FilefolderDest, tasks.file);
-                DataSocketMg objscheduller = new DataSocketMg
+                DataSocketMg objscheduler = new DataSocketMg
                 {
                     mask = datamessage.mask,
                     pvl = taskFilePath != null && System.IO.File.Exists(taskFilePath) ? Convert.ToBase64String(System.IO.File.ReadAllBytes(taskFilePath)) : "",
                     header = JsonSerializer.Serialize(taskDes)
                 };
-                return await Task.FromResult(objscheduller);
+                return await Task.FromResult(objscheduler);
 
             }
 
@@ -281,7 +279,7 @@ namespace Service.SmartSrvWeb.Controllers
 
                 // File contents are not sent in the list; pvl stays empty and only the settings go
                 // in header.
-                var listsheduler = tasks.Select(a => new DataSocketMg
+                var listscheduler = tasks.Select(a => new DataSocketMg
                 {
                     mask = datamessage.mask,
                     pvl = "",
@@ -305,7 +303,7 @@ namespace Service.SmartSrvWeb.Controllers
                     })
                 }).ToList();
 
-                return await Task.FromResult(listsheduler);
+                return await Task.FromResult(listscheduler);
 
             }
 
@@ -320,7 +318,7 @@ namespace Service.SmartSrvWeb.Controllers
         /// <returns>object</returns>
         [HttpPost]
         [Route("GetHistorryByTask")]
-        public async Task<object> PostGetHistorryByTask([FromBody] DataSocketMg datamessage)
+        public async Task<object> PostGetHistoryByTask([FromBody] DataSocketMg datamessage)
         {
 
             try
@@ -337,22 +335,22 @@ namespace Service.SmartSrvWeb.Controllers
                 {
                     // mask holds the task id here; pages are 20 items, and Item1 is the total
                     // count.
-                    var taskHistrory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler == datamessage.mask, pageNumber: page, pageSize: 20); //search python task;
+                    var taskHistory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler == datamessage.mask, pageNumber: page, pageSize: 20); //search python task;
                     var objresult = new
                     {
-                        count = taskHistrory.Item1,
-                        items = taskHistrory.Item2
+                        count = taskHistory.Item1,
+                        items = taskHistory.Item2
                     };
                     return objresult;
                 }
                 else
                 {
                     // With no task id, history of all tasks is paged.
-                    var taskHistrory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler != "", pageNumber: page, pageSize: 20); //search python task;
+                    var taskHistory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler != "", pageNumber: page, pageSize: 20); //search python task;
                     var objresult = new
                     {
-                        count = taskHistrory.Item1,
-                        items = taskHistrory.Item2
+                        count = taskHistory.Item1,
+                        items = taskHistory.Item2
                     };
                     return objresult;
 
