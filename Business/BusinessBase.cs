@@ -27,7 +27,7 @@ namespace Service.Business
 
         public void Dispose()
         {
-            ((IDisposable)_eventPsh).Dispose();
+            _eventPsh.Dispose();
         }
     }
 }

@@ -104,7 +104,7 @@ namespace Service.EventWssocket.Hanlde
         }
         public async Task ProcessMessageCl(DataSocketMg dataSocketMg)
         {
-            var service = (EventConsumeHub)_serviceProvider.GetRequiredService(typeof(EventConsumeHub));
+            var service = _serviceProvider.GetRequiredService<EventConsumeHub>();
             switch (dataSocketMg.typ)
             {
                 case "pWs":

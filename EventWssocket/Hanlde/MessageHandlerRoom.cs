@@ -30,7 +30,7 @@ namespace Service.EventWssocket.Hanlde
         {
             try
             {
-                var _serverAgentRpaHub = (ServerAgentRpaHub)_serviceProvider.GetRequiredService(typeof(ServerAgentRpaHub));
+                var _serverAgentRpaHub = _serviceProvider.GetRequiredService<ServerAgentRpaHub>();
                 await _serverAgentRpaHub.Clients.All.SendAsync("OnMessageServ", JsonSerializer.Serialize<DataSocketMg>(datamessage));
                 datamessage?.Dispose();
             }
@@ -43,7 +43,7 @@ namespace Service.EventWssocket.Hanlde
         {
             try
             {
-                var _serverAgentRpaHub = (ServerAgentRpaHub)_serviceProvider.GetRequiredService(typeof(ServerAgentRpaHub));
+                var _serverAgentRpaHub = _serviceProvider.GetRequiredService<ServerAgentRpaHub>();
                 await _serverAgentRpaHub.Clients.Client(datamessage.idConn).SendAsync("OnMessageServ", JsonSerializer.Serialize<DataSocketMg>(datamessage));
                 datamessage?.Dispose();
             }
@@ -56,7 +56,7 @@ namespace Service.EventWssocket.Hanlde
         {
             try
             {
-                var _serverAgentRpaHub = (ServerAgentRpaHub)_serviceProvider.GetRequiredService(typeof(ServerAgentRpaHub));
+                var _serverAgentRpaHub = _serviceProvider.GetRequiredService<ServerAgentRpaHub>();
                 await _serverAgentRpaHub.Clients.Client(datamessage.idConn).SendAsync("OnMessageServBin", imageMessage, JsonSerializer.Serialize<DataSocketMg>(datamessage));
                 datamessage?.Dispose();
             }
@@ -69,7 +69,7 @@ namespace Service.EventWssocket.Hanlde
         {
             try
             {
-                var _serverAgentRpaHub = (ServerAgentRpaHub)_serviceProvider.GetRequiredService(typeof(ServerAgentRpaHub));
+                var _serverAgentRpaHub = _serviceProvider.GetRequiredService<ServerAgentRpaHub>();
                 await _serverAgentRpaHub.Clients.Client(datamessage.idConn).SendAsync("OnMessageServGetBin", JsonSerializer.Serialize<DataSocketMg>(datamessage));
                 datamessage?.Dispose();
             }

@@ -5,7 +5,6 @@ using System;
 using Microsoft.Extensions.Logging;
 using Service.common.Utils;
 using System.Net;
-using System.Net.Security;
 using Service.Domain.Entities.Socket;
 using System.Threading.Tasks;
 using System.IO;
@@ -211,10 +210,10 @@ namespace Service.EventWssocket.Impl
             // These callbacks set a process-wide setting for ServicePointManager-based requests.
             // The first assignment replaces any earlier handler, and the += adds a second one with
             // the same rule. Both run again on every reload.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((senderHttps, certificate, chain, sslPolicyErrors) =>
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = (senderHttps, certificate, chain, sslPolicyErrors) =>
             {
                 return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
-            });
+            };
             ServicePointManager.ServerCertificateValidationCallback +=
                   (sender, certificate, chain, errors) =>
                   {
@@ -307,7 +306,7 @@ namespace Service.EventWssocket.Impl
         /// <returns></returns>
         public async Task ProcessMessageSrGetBin(DataSocketMg dataSocketMg)
         {
-            MessageHandler _messageHandler = (MessageHandler)_serviceProvider.GetRequiredService(typeof(MessageHandler));
+            MessageHandler _messageHandler = _serviceProvider.GetRequiredService<MessageHandler>();
             try
             {
                 var type = dataSocketMg.typ;
@@ -438,7 +437,7 @@ namespace Service.EventWssocket.Impl
         /// </summary>
         public async Task ProcessMessageSrBin(ImageMessage file, DataSocketMg dataSocketMg)
         {
-            MessageHandler _messageHandler = (MessageHandler)_serviceProvider.GetRequiredService(typeof(MessageHandler));
+            MessageHandler _messageHandler = _serviceProvider.GetRequiredService<MessageHandler>();
             try
             {
                 switch (dataSocketMg.typ)
@@ -485,7 +484,7 @@ namespace Service.EventWssocket.Impl
         /// <param name="dataSocketMg"></param>
         public async Task ProcessMessageSr(DataSocketMg dataSocketMg)
         {
-            MessageHandler _messageHandler = (MessageHandler)_serviceProvider.GetRequiredService(typeof(MessageHandler));
+            MessageHandler _messageHandler = _serviceProvider.GetRequiredService<MessageHandler>();
             try
             {
                 switch (dataSocketMg.typ)

@@ -200,7 +200,7 @@ namespace Service.Mongo.Repository
       {
         // Parsing ignores case. An unknown name throws before anything is saved. Numeric text is
         // also accepted, even for values StatusBussines does not define.
-        var status = (StatusBussines)System.Enum.Parse(typeof(StatusBussines), statusin, true);
+        var status = System.Enum.Parse<StatusBussines>(statusin, true);
         message.Status = status;
         await _businessRepository.ReplaceOneAsync(message);
         _logger.LogInformation("Job Actualizado " + id + " [" + statusin + "]");

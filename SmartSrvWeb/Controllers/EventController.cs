@@ -82,7 +82,7 @@ namespace Service.SmartSrvWeb.Controllers
             {
                 if (!string.IsNullOrEmpty(datamessage.pvl))
                     page = int.Parse(datamessage.pvl);
-                StatusBussines status = (StatusBussines)Enum.Parse(typeof(StatusBussines), datamessage.content, true);
+                StatusBussines status = Enum.Parse<StatusBussines>(datamessage.content, true);
                 var eventbs = await _agentRpaRepository.GetEvenBusinesByLabel("SigRpa.MCI." + datamessage.label, status, page);
 
                 return await Task.FromResult(Ok(eventbs));
@@ -109,7 +109,7 @@ namespace Service.SmartSrvWeb.Controllers
             {
                 if (!string.IsNullOrEmpty(datamessage.pvl))
                     page = int.Parse(datamessage.pvl);
-                StatusBussines status = (StatusBussines)Enum.Parse(typeof(StatusBussines), datamessage.content, true);
+                StatusBussines status = Enum.Parse<StatusBussines>(datamessage.content, true);
                 var eventbs = await _agentRpaRepository.GetEvenBusinesByOperation(datamessage.idoperation, status, page);
 
                 return await Task.FromResult(Ok(eventbs));
