@@ -108,8 +108,6 @@ namespace Service.Business.Services
         // GET BY FILTER
 		public async Task<List<Service.Model.ModelPartial.Catalogotabla>> GetByFilter(Service.Model.ModelPartial.Catalogotabla entityObj)
         {
-            // This list is never returned; the repository result is passed through as is.
-            var returnedEntities = new List<Service.Model.ModelPartial.Catalogotabla>();
             try
             {
                 using (var repository = new CatalogotablaRepository())

@@ -126,8 +126,7 @@ namespace Service.EventWssocket.Impl
                     dataSocketMg.host = strHostAddress;
                     dataSocketMg.idConn = connection.ConnectionId;
                     dataSocketMg.mask = strMacAddress;
-                    var type = dataSocketMg.typ;
-                    switch (type)
+                    switch (dataSocketMg.typ)
                     {
                         #region QUEUE
 
@@ -309,8 +308,7 @@ namespace Service.EventWssocket.Impl
             MessageHandler _messageHandler = _serviceProvider.GetRequiredService<MessageHandler>();
             try
             {
-                var type = dataSocketMg.typ;
-                switch (type)
+                switch (dataSocketMg.typ)
                 {
                     case "pSh":
                         {
@@ -456,13 +454,13 @@ namespace Service.EventWssocket.Impl
 
                             }
                             var fileRecep = CombineInFolder(folderruntime, dataSocketMg.header);
-                            await FileUtils.ArrByteToFile(@file.ImageBinary, fileRecep);
+                            await FileUtils.ArrByteToFile(file.ImageBinary, fileRecep);
                         }
                         break;
                     case "pOp":
                         {
                             var fileDest = CombineInFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TempFlow"), dataSocketMg.header);
-                            await FileUtils.ArrByteToFile(@file.ImageBinary, fileDest);
+                            await FileUtils.ArrByteToFile(file.ImageBinary, fileDest);
                             dataSocketMg.pvl = fileDest;
                             await _messageHandler.SendMessageAsync(dataSocketMg.socketId, JsonSerializer.Serialize(dataSocketMg));
                         }
@@ -520,7 +518,7 @@ namespace Service.EventWssocket.Impl
                             // name reuses that task name.
                             using (TaskService ts = new TaskService())
                             {
-                                Microsoft.Win32.TaskScheduler.Task t = ts.Execute(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe"))
+                                ts.Execute(Path.Combine(folderruntime, "SmartRuntimeCaptura.exe"))
                                     .Once()
                                     .Starting(DateTime.Now.AddSeconds(1))
                                     .AsTask("Start SmartBotRuntime");

@@ -137,11 +137,10 @@ namespace Service.Mongo.Repository
     /// </summary>
     public async Task<EventBusiness> GetEvenBusinesBylabel(string label)
     {
-      var message = await _businessRepository.FindOneAndUpdateAsync(filter =>
+      return await _businessRepository.FindOneAndUpdateAsync(filter =>
           filter.Label == label
           && filter.Status == StatusBussines.NEW
       , Builders<EventBusiness>.Update.Set(filter => filter.Status, StatusBussines.NOTIFY));
-      return message;
     }
 
     public async Task<EventBusiness> GetEvenBusinesByid(string id)
@@ -159,8 +158,7 @@ namespace Service.Mongo.Repository
           filter.Label == label
           && filter.Status == content
       , null, page, 50);
-      var objresult = new { TotalPages = totalPages, Records = readOnlyList };
-      return objresult;
+      return new { TotalPages = totalPages, Records = readOnlyList };
     }
 
     public async Task<object> GetEvenBusinesByOperation(string operation, StatusBussines content, int page)
@@ -169,8 +167,7 @@ namespace Service.Mongo.Repository
           filter.IdOperation == operation
           && filter.Status == content
       , null, page, 50);
-      var objresult = new { TotalPages = totalPages, Records = readOnlyList };
-      return objresult;
+      return new { TotalPages = totalPages, Records = readOnlyList };
     }
 
     /// <summary>

@@ -72,23 +72,21 @@ namespace Service.SmartSrvWeb.Controllers
                 {
                     var (totalDevices, repositories) = await _events.AggregateByPage(filter => filter.Mask == datamessage.mask, null, page, 20);
 
-                    object objresult = new
+                    return new
                     {
                         totalDevices,
                         repositories
                     };
-                    return objresult;
                 }
                 else
                 {
                     var (totalDevices, repositories) = await _events.AggregateByPage(filter => filter.Lbl == datamessage.header, null, page, 20);
 
-                    object objresult = new
+                    return new
                     {
                         totalDevices,
                         repositories
                     };
-                    return objresult;
                 }
 
                
@@ -96,12 +94,11 @@ namespace Service.SmartSrvWeb.Controllers
             }
             catch (Exception)
             {
-                object objresult = new
+                return new
                 {
                     totalDevices=0,
                     repositories=new List<SchedulerHistory>()
                 };
-                return objresult;
             }
 
         }

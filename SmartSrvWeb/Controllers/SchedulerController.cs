@@ -336,23 +336,21 @@ namespace Service.SmartSrvWeb.Controllers
                     // mask holds the task id here; pages are 20 items, and Item1 is the total
                     // count.
                     var taskHistory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler == datamessage.mask, pageNumber: page, pageSize: 20); //search python task;
-                    var objresult = new
+                    return new
                     {
                         count = taskHistory.Item1,
                         items = taskHistory.Item2
                     };
-                    return objresult;
                 }
                 else
                 {
                     // With no task id, history of all tasks is paged.
                     var taskHistory = await _scheduleHistory.AggregateByPage(filter => filter.idScheduler != "", pageNumber: page, pageSize: 20); //search python task;
-                    var objresult = new
+                    return new
                     {
                         count = taskHistory.Item1,
                         items = taskHistory.Item2
                     };
-                    return objresult;
 
                 }
             }
@@ -360,12 +358,11 @@ namespace Service.SmartSrvWeb.Controllers
             {
                 _logger.LogError(ex.Message);
                 // The error reply keeps the same count/items shape as a normal page.
-                var objresult = new
+                return new
                 {
                     count = 0,
                     items = new List<SchedulerHistory>()
                 };
-                return objresult;
             }
         }
 

@@ -39,7 +39,6 @@ namespace Service.common.Utils
         //Obtenemos la direccion mac desde las interfaces de red 
         public static string GetLocalMacAddress()
         {
-            IPGlobalProperties adaptadores = IPGlobalProperties.GetIPGlobalProperties();
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
             string MAC = string.Empty;
             foreach (NetworkInterface adaptador in interfaces)
