@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Service.Domain.Entities.Socket;
@@ -22,8 +23,8 @@ namespace Service.SmartSrvWeb.Controllers
             _logger = logger;
         }
         [HttpPost()]
-        [ProducesResponseType(400)]
-        [ProducesResponseType(200, Type = typeof(EventBusiness))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(EventBusiness))]
         [Route("addevent")]
         public async Task<IActionResult> AddBussinesEvent([FromBody] DataEventRpa datamessage)
         {
@@ -46,8 +47,8 @@ namespace Service.SmartSrvWeb.Controllers
 
 
         [HttpPost()]
-        [ProducesResponseType(400)]
-        [ProducesResponseType(200, Type = typeof(EventBusiness))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(EventBusiness))]
         [Route("getevent")]
         public async Task<IActionResult> GetBussinesEvent([FromBody] DataEventRpa datamessage)
         {
@@ -67,8 +68,8 @@ namespace Service.SmartSrvWeb.Controllers
         }
 
         [HttpPost()]
-        [ProducesResponseType(400)]
-        [ProducesResponseType(200, Type = typeof(System.Collections.Generic.List<EventBusiness>))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(System.Collections.Generic.List<EventBusiness>))]
         [Route("geteventbylabel")]
         public async Task<IActionResult> GetBussinesEventByLabel([FromBody] DataEventRpa datamessage)
         {
@@ -94,8 +95,8 @@ namespace Service.SmartSrvWeb.Controllers
             return BadRequest();
         }
         [HttpPost()]
-        [ProducesResponseType(400)]
-        [ProducesResponseType(200, Type = typeof(System.Collections.Generic.List<EventBusiness>))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(System.Collections.Generic.List<EventBusiness>))]
         [Route("geteventbyoperation")]
         public async Task<IActionResult> GetBussinesEventByOperation([FromBody] DataEventRpa datamessage)
         {
@@ -123,8 +124,8 @@ namespace Service.SmartSrvWeb.Controllers
 
 
         [HttpPost()]
-        [ProducesResponseType(400)]
-        [ProducesResponseType(200, Type = typeof(EventBusiness))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(EventBusiness))]
         [Route("cancelevent")]
         public async Task<IActionResult> CancelBussinesEvent([FromBody] DataEventRpa datamessage)
         {
